@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+public sealed class EngineTests : IDisposable {
+    private readonly string directory = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+    private readonly LoopbackServer server = new LoopbackServer(Bytes(80000, 1));
+
+    internal static byte[] Bytes(int length, int seed) {
+        var bytes = new byte[length];
+        new Random(seed).NextBytes(bytes);
+        return bytes;
+    }
+
+    private string[] Take() {
+        string range; var taken = new System.Collections.Generic.List<string>();
+        while (server.Ranges.TryDequeue(out range)) taken.Add(range);
+        server.Sent = 0;
+        return taken.OrderBy(r => r, StringComparer.Ordinal).ToArray();
+    }
+
+    private string[] Lanes(int lanes, int skip) {
+        return Enumerable.Range(0, lanes).Select(i => "bytes=" + (80000 * i / lanes + skip) + "-" + (80000 * (i + 1) / lanes - 1))
+            .Concat(new[] { "bytes=0-0" }).OrderBy(r => r, StringComparer.Ordinal).ToArray();
+    }
+
+    /// <summary>Each lane fails once after Cut bytes; the run is cancelled once all eight wait to retry.</summary>
+    private void RunCancelled() {
+        server.Cut = 1000;
+        var failed = new CountdownEvent(8);
+        FastDownload download = null;
+        download = new FastDownload(server.Target(), directory, null, delay => { failed.Signal(); failed.Wait(); download.Cancel(); });
+        Assert.Throws<OperationCanceledException>(() => download.Run());
+        server.Cut = int.MaxValue;
+    }
+
+    [Fact]
+    public void DownloadsEightRangesAndKeepsWhatIsVerified() {
+        string file = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        Assert.Equal(Path.Combine(directory, "setup.exe"), file);
+        Assert.Equal(server.Body, File.ReadAllBytes(file));
+        Assert.Equal(Lanes(8, 0), Take());
+        // A verified file is returned without any request; another file of that name is left alone.
+        Assert.Equal(file, new FastDownload(server.Target(), directory, null, delay => { }).Run());
+        Assert.Empty(Take());
+        File.WriteAllBytes(file, new byte[] { 1 });
+        string beside = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        Assert.Equal(Path.Combine(directory, "setup (" + server.Target().Sha256.Substring(0, 8) + ").exe"), beside);
+        Assert.Equal(server.Body, File.ReadAllBytes(beside));
+    }
+
+    [Fact]
+    public void PartsAreReusedOnlyUnderTheSameETag() {
+        RunCancelled();
+        Take();
+        server.ETag = "\"v2\"";
+        RunCancelled();
+        Assert.Equal(Lanes(8, 0), Take());
+        string file = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        Assert.Equal(Lanes(8, 1000), Take());
+        Assert.Equal(server.Body, File.ReadAllBytes(file));
+    }
+
+    [Fact]
+    public void AnOlderFourLaneFolderIsFinishedWithFourLanes() {
+        string legacy = Path.Combine(directory, ".taldaria-download-" + server.Target().Sha256.Substring(0, 20));
+        Directory.CreateDirectory(legacy);
+        File.WriteAllBytes(Path.Combine(legacy, "segment-0.part"), new byte[] { 1 });
+        string file = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        Assert.Equal(Lanes(4, 0), Take());
+        Assert.Equal(server.Body, File.ReadAllBytes(file));
+    }
+
+    [Fact]
+    public void RefusedAnswersAreNotRetriedAndOthersFiveTimes() {
+        var waits = new System.Collections.Generic.List<int>();
+        server.Status = 404;
+        Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, waits.Add).Run());
+        Assert.Single(Take());
+        server.Status = 200;
+        Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, waits.Add).Run());
+        Assert.Single(Take());
+        server.Status = 503;
+        Assert.Throws<WebException>(() => new FastDownload(server.Target(), directory, null, waits.Add).Run());
+        Assert.Equal(5, Take().Length);
+        Assert.Equal(new[] { 700, 1400, 2100, 2800 }, waits);
+    }
+
+    [Fact]
+    public void BytesOfAnotherHashAreRefusedAndAllPartsDiscarded() {
+        var target = server.Target("setup.exe", Bytes(80000, 2));
+        Assert.Throws<DownloadChangedException>(() => new FastDownload(target, directory, null, delay => { }).Run());
+        Assert.Empty(Directory.GetFiles(directory, "*.part", SearchOption.AllDirectories));
+        Assert.False(File.Exists(Path.Combine(directory, "setup.exe")));
+    }
+
+    public void Dispose() {
+        server.Dispose();
+        if (Directory.Exists(directory)) Directory.Delete(directory, true);
+    }
+}
