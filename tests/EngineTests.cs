@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -16,7 +17,7 @@ public sealed class EngineTests : IDisposable {
     }
 
     private string[] Take() {
-        string range; var taken = new System.Collections.Generic.List<string>();
+        string range; var taken = new List<string>();
         while (server.Ranges.TryDequeue(out range)) taken.Add(range);
         server.Sent = 0;
         return taken.OrderBy(r => r, StringComparer.Ordinal).ToArray();
@@ -32,7 +33,7 @@ public sealed class EngineTests : IDisposable {
         server.Cut = 1000;
         var failed = new CountdownEvent(8);
         FastDownload download = null;
-        download = new FastDownload(server.Target(), directory, null, delay => { failed.Signal(); failed.Wait(); download.Cancel(); });
+        download = new FastDownload(server.Target(), directory, null, delay => { failed.Signal(); failed.Wait(10000); download.Cancel(); });
         Assert.Throws<OperationCanceledException>(() => download.Run());
         server.Cut = int.MaxValue;
     }
@@ -65,9 +66,12 @@ public sealed class EngineTests : IDisposable {
     }
 
     [Fact]
-    public void AnOlderFourLaneFolderIsFinishedWithFourLanes() {
+    public void TheStagingFolderIsLockedAndAnOlderFourLaneOneIsFinishedWithFourLanes() {
         string legacy = Path.Combine(directory, ".taldaria-download-" + server.Target().Sha256.Substring(0, 20));
         Directory.CreateDirectory(legacy);
+        using (new FileStream(Path.Combine(legacy, "download.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<IOException>(() => new FastDownload(server.Target(), directory, null, delay => { }).Run());
+        Assert.Empty(Take());
         File.WriteAllBytes(Path.Combine(legacy, "segment-0.part"), new byte[] { 1 });
         string file = new FastDownload(server.Target(), directory, null, delay => { }).Run();
         Assert.Equal(Lanes(4, 0), Take());
@@ -76,17 +80,36 @@ public sealed class EngineTests : IDisposable {
 
     [Fact]
     public void RefusedAnswersAreNotRetriedAndOthersFiveTimes() {
-        var waits = new System.Collections.Generic.List<int>();
-        server.Status = 404;
+        var waits = new List<int>();
+        server.Status = range => 404;
         Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, waits.Add).Run());
         Assert.Single(Take());
-        server.Status = 200;
-        Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, waits.Add).Run());
-        Assert.Single(Take());
-        server.Status = 503;
+        server.Status = range => 503;
         Assert.Throws<WebException>(() => new FastDownload(server.Target(), directory, null, waits.Add).Run());
         Assert.Equal(5, Take().Length);
         Assert.Equal(new[] { 700, 1400, 2100, 2800 }, waits);
+    }
+
+    [Fact]
+    public void EveryAnswerMustFitTheRangeAsked() {
+        foreach (var rewrite in new Func<string, string, string>[] {
+            (range, head) => head.Replace("206 Partial Content", "200 OK"),
+            (range, head) => head.Replace("bytes 0-0/", "bytes 0-1/"),
+            (range, head) => head.Replace("Content-Length: 1\r\n", "Content-Length: 2\r\n"),
+            (range, head) => head + "Content-Encoding: gzip\r\n",
+            (range, head) => range == "bytes=0-0" ? head : head.Replace("ETag: \"v1\"", "ETag: \"v2\"") }) {
+            server.Rewrite = rewrite;
+            Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, delay => { }).Run());
+            Assert.False(File.Exists(Path.Combine(directory, "setup.exe")));
+        }
+    }
+
+    [Fact]
+    public void AFailingLaneStopsTheOthers() {
+        server.Status = range => range == "bytes=0-0" ? 0 : range.StartsWith("bytes=70000-") ? 404 : -1;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, delay => { }).Run());
+        Assert.True(clock.Elapsed.TotalSeconds < 10);
     }
 
     [Fact]

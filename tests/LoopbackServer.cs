@@ -9,14 +9,17 @@ using System.Threading;
 /// <summary>
 /// Serves Body on 127.0.0.1 as the download server does: one byte range a request, 206 with
 /// Content-Range and a quoted ETag, and the whole body with 200 when If-Range names another ETag.
-/// Status answers every request with that status instead; Cut drops the connection after that many
-/// body bytes. Ranges records each requested range, Sent the body bytes sent.
+/// Status may answer a range with another status instead, or with -1 not at all until the server is
+/// disposed; Rewrite may change the head of an answer; Cut drops the connection after that many body
+/// bytes. Ranges records each requested range, Sent the body bytes sent.
 /// </summary>
 internal sealed class LoopbackServer : IDisposable {
     private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
     internal byte[] Body;
     internal string ETag = "\"v1\"";
-    internal int Status;
+    internal Func<string, int> Status = range => 0;
+    internal Func<string, string, string> Rewrite = (range, head) => head;
+    private readonly ManualResetEvent disposed = new ManualResetEvent(false);
     internal int Cut = int.MaxValue;
     internal readonly ConcurrentQueue<string> Ranges = new ConcurrentQueue<string>();
     internal long Sent;
@@ -55,11 +58,12 @@ internal sealed class LoopbackServer : IDisposable {
             long start = long.Parse(bounds[0]), end = long.Parse(bounds[1]);
             bool whole = ifRange != null && ifRange != ETag;
             if (whole) { start = 0; end = Body.Length - 1; }
-            int count = Status != 0 ? 0 : (int)(end - start + 1);
-            string head = Status != 0 ? "HTTP/1.1 " + Status + " Refused\r\n"
+            int status = Status(range), count = status != 0 ? 0 : (int)(end - start + 1);
+            if (status < 0) { disposed.WaitOne(); return; }
+            string head = status != 0 ? "HTTP/1.1 " + status + " Refused\r\n"
                 : whole ? "HTTP/1.1 200 OK\r\n"
                 : "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes " + start + "-" + end + "/" + Body.Length + "\r\n";
-            byte[] header = Encoding.ASCII.GetBytes(head + "ETag: " + ETag + "\r\nContent-Length: " + count + "\r\nConnection: close\r\n\r\n");
+            byte[] header = Encoding.ASCII.GetBytes(Rewrite(range, head + "ETag: " + ETag + "\r\nContent-Length: " + count + "\r\nConnection: close\r\n") + "\r\n");
             stream.Write(header, 0, header.Length);
             int sent = Math.Min(count, Cut);
             stream.Write(Body, (int)start, sent);
@@ -67,5 +71,8 @@ internal sealed class LoopbackServer : IDisposable {
         }
     }
 
-    public void Dispose() { listener.Stop(); }
+    public void Dispose() {
+        listener.Stop();
+        disposed.Set();
+    }
 }
