@@ -19,7 +19,6 @@ public sealed class EngineTests : IDisposable {
     private string[] Take() {
         string range; var taken = new List<string>();
         while (server.Ranges.TryDequeue(out range)) taken.Add(range);
-        server.Sent = 0;
         return taken.OrderBy(r => r, StringComparer.Ordinal).ToArray();
     }
 

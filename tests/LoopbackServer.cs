@@ -11,7 +11,7 @@ using System.Threading;
 /// Content-Range and a quoted ETag, and the whole body with 200 when If-Range names another ETag.
 /// Status may answer a range with another status instead, or with -1 not at all until the server is
 /// disposed; Rewrite may change the head of an answer; Cut drops the connection after that many body
-/// bytes. Ranges records each requested range, Sent the body bytes sent.
+/// bytes. Ranges records each requested range.
 /// </summary>
 internal sealed class LoopbackServer : IDisposable {
     private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -22,7 +22,6 @@ internal sealed class LoopbackServer : IDisposable {
     private readonly ManualResetEvent disposed = new ManualResetEvent(false);
     internal int Cut = int.MaxValue;
     internal readonly ConcurrentQueue<string> Ranges = new ConcurrentQueue<string>();
-    internal long Sent;
 
     internal LoopbackServer(byte[] body) {
         Body = body;
@@ -43,32 +42,36 @@ internal sealed class LoopbackServer : IDisposable {
         catch (SocketException) { }
     }
 
+    /// <summary>A client that hangs up early, as an aborted request does, is let go.</summary>
     private void Serve(TcpClient client) {
         using (client)
         using (NetworkStream stream = client.GetStream()) {
-            var reader = new StreamReader(stream, Encoding.ASCII);
-            string line, range = null, ifRange = null;
-            reader.ReadLine();
-            while (!string.IsNullOrEmpty(line = reader.ReadLine())) {
-                if (line.StartsWith("Range:", StringComparison.OrdinalIgnoreCase)) range = line.Substring(6).Trim();
-                if (line.StartsWith("If-Range:", StringComparison.OrdinalIgnoreCase)) ifRange = line.Substring(9).Trim();
-            }
-            Ranges.Enqueue(range);
-            string[] bounds = range.Substring("bytes=".Length).Split('-');
-            long start = long.Parse(bounds[0]), end = long.Parse(bounds[1]);
-            bool whole = ifRange != null && ifRange != ETag;
-            if (whole) { start = 0; end = Body.Length - 1; }
-            int status = Status(range), count = status != 0 ? 0 : (int)(end - start + 1);
-            if (status < 0) { disposed.WaitOne(); return; }
-            string head = status != 0 ? "HTTP/1.1 " + status + " Refused\r\n"
-                : whole ? "HTTP/1.1 200 OK\r\n"
-                : "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes " + start + "-" + end + "/" + Body.Length + "\r\n";
-            byte[] header = Encoding.ASCII.GetBytes(Rewrite(range, head + "ETag: " + ETag + "\r\nContent-Length: " + count + "\r\nConnection: close\r\n") + "\r\n");
-            stream.Write(header, 0, header.Length);
-            int sent = Math.Min(count, Cut);
-            stream.Write(Body, (int)start, sent);
-            Interlocked.Add(ref Sent, sent);
+            try { Answer(stream); } catch (IOException) { }
         }
+    }
+
+    private void Answer(NetworkStream stream) {
+        var reader = new StreamReader(stream, Encoding.ASCII);
+        string line, range = null, ifRange = null;
+        reader.ReadLine();
+        while (!string.IsNullOrEmpty(line = reader.ReadLine())) {
+            if (line.StartsWith("Range:", StringComparison.OrdinalIgnoreCase)) range = line.Substring(6).Trim();
+            if (line.StartsWith("If-Range:", StringComparison.OrdinalIgnoreCase)) ifRange = line.Substring(9).Trim();
+        }
+        if (line == null) return;
+        Ranges.Enqueue(range);
+        string[] bounds = range.Substring("bytes=".Length).Split('-');
+        long start = long.Parse(bounds[0]), end = long.Parse(bounds[1]);
+        bool whole = ifRange != null && ifRange != ETag;
+        if (whole) { start = 0; end = Body.Length - 1; }
+        int status = Status(range), count = status != 0 ? 0 : (int)(end - start + 1);
+        if (status < 0) { disposed.WaitOne(); return; }
+        string head = status != 0 ? "HTTP/1.1 " + status + " Refused\r\n"
+            : whole ? "HTTP/1.1 200 OK\r\n"
+            : "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes " + start + "-" + end + "/" + Body.Length + "\r\n";
+        byte[] header = Encoding.ASCII.GetBytes(Rewrite(range, head + "ETag: " + ETag + "\r\nContent-Length: " + count + "\r\nConnection: close\r\n") + "\r\n");
+        stream.Write(header, 0, header.Length);
+        stream.Write(Body, (int)start, Math.Min(count, Cut));
     }
 
     public void Dispose() {
