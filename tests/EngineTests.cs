@@ -68,7 +68,7 @@ public sealed class EngineTests : IDisposable {
     public void TheStagingFolderIsLockedAndAnOlderFourLaneOneIsFinishedWithFourLanes() {
         string legacy = Path.Combine(directory, ".taldaria-download-" + server.Target().Sha256.Substring(0, 20));
         Directory.CreateDirectory(legacy);
-        using (new FileStream(Path.Combine(legacy, "download.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        using (new FileStream(Path.Combine(legacy, "download.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
             Assert.Throws<IOException>(() => new FastDownload(server.Target(), directory, null, delay => { }).Run());
         Assert.Empty(Take());
         File.WriteAllBytes(Path.Combine(legacy, "segment-0.part"), new byte[] { 1 });
