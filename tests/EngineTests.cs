@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -10,10 +10,15 @@ public sealed class EngineTests : IDisposable {
     private readonly string directory = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
     private readonly LoopbackServer server = new LoopbackServer(Bytes(80000, 1));
 
-    internal static byte[] Bytes(int length, int seed) {
+    private static byte[] Bytes(int length, int seed) {
         var bytes = new byte[length];
         new Random(seed).NextBytes(bytes);
         return bytes;
+    }
+
+    /// <summary>Runs a download with a wait that does not sleep.</summary>
+    private string Download(DownloadTarget target = null) {
+        return new FastDownload(target ?? server.Target(), directory, null, delay => { }).Run();
     }
 
     private string[] Take() {
@@ -39,15 +44,15 @@ public sealed class EngineTests : IDisposable {
 
     [Fact]
     public void DownloadsEightRangesAndKeepsWhatIsVerified() {
-        string file = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        string file = Download();
         Assert.Equal(Path.Combine(directory, "setup.exe"), file);
         Assert.Equal(server.Body, File.ReadAllBytes(file));
         Assert.Equal(Lanes(8, 0), Take());
         // A verified file is returned without any request; another file of that name is left alone.
-        Assert.Equal(file, new FastDownload(server.Target(), directory, null, delay => { }).Run());
+        Assert.Equal(file, Download());
         Assert.Empty(Take());
         File.WriteAllBytes(file, new byte[] { 1 });
-        string beside = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        string beside = Download();
         Assert.Equal(Path.Combine(directory, "setup (" + server.Target().Sha256.Substring(0, 8) + ").exe"), beside);
         Assert.Equal(server.Body, File.ReadAllBytes(beside));
     }
@@ -59,7 +64,7 @@ public sealed class EngineTests : IDisposable {
         server.ETag = "\"v2\"";
         RunCancelled();
         Assert.Equal(Lanes(8, 0), Take());
-        string file = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        string file = Download();
         Assert.Equal(Lanes(8, 1000), Take());
         Assert.Equal(server.Body, File.ReadAllBytes(file));
     }
@@ -69,10 +74,10 @@ public sealed class EngineTests : IDisposable {
         string legacy = Path.Combine(directory, ".taldaria-download-" + server.Target().Sha256.Substring(0, 20));
         Directory.CreateDirectory(legacy);
         using (new FileStream(Path.Combine(legacy, "download.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
-            Assert.Throws<IOException>(() => new FastDownload(server.Target(), directory, null, delay => { }).Run());
+            Assert.Throws<IOException>(() => Download());
         Assert.Empty(Take());
         File.WriteAllBytes(Path.Combine(legacy, "segment-0.part"), new byte[] { 1 });
-        string file = new FastDownload(server.Target(), directory, null, delay => { }).Run();
+        string file = Download();
         Assert.Equal(Lanes(4, 0), Take());
         Assert.Equal(server.Body, File.ReadAllBytes(file));
     }
@@ -98,7 +103,7 @@ public sealed class EngineTests : IDisposable {
             (range, head) => head + "Content-Encoding: gzip\r\n",
             (range, head) => range == "bytes=0-0" ? head : head.Replace("ETag: \"v1\"", "ETag: \"v2\"") }) {
             server.Rewrite = rewrite;
-            Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, delay => { }).Run());
+            Assert.Throws<DownloadChangedException>(() => Download());
             Assert.False(File.Exists(Path.Combine(directory, "setup.exe")));
         }
     }
@@ -107,14 +112,14 @@ public sealed class EngineTests : IDisposable {
     public void AFailingLaneStopsTheOthers() {
         server.Status = range => range == "bytes=0-0" ? 0 : range.StartsWith("bytes=70000-") ? 404 : -1;
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        Assert.Throws<DownloadChangedException>(() => new FastDownload(server.Target(), directory, null, delay => { }).Run());
+        Assert.Throws<DownloadChangedException>(() => Download());
         Assert.True(clock.Elapsed.TotalSeconds < 10);
     }
 
     [Fact]
     public void BytesOfAnotherHashAreRefusedAndAllPartsDiscarded() {
         var target = server.Target("setup.exe", Bytes(80000, 2));
-        Assert.Throws<DownloadChangedException>(() => new FastDownload(target, directory, null, delay => { }).Run());
+        Assert.Throws<DownloadChangedException>(() => Download(target));
         Assert.Empty(Directory.GetFiles(directory, "*.part", SearchOption.AllDirectories));
         Assert.False(File.Exists(Path.Combine(directory, "setup.exe")));
     }
