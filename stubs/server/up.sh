@@ -9,6 +9,8 @@ grep -q '[[:space:]]downloads\.example$' /etc/hosts || echo '127.0.0.1 downloads
 if [ ! -f "$here/run/cert.pem" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=downloads.example \
         -addext subjectAltName=DNS:downloads.example -keyout "$here/run/key.pem" -out "$here/run/cert.pem" 2>/dev/null
+fi
+if ! cmp -s "$here/run/cert.pem" /usr/local/share/ca-certificates/downloads-example.crt; then
     # Mono keeps a certificate it already holds under the same subject, so an earlier one goes first.
     rm -f "/usr/share/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$here/run/cert.pem").0"
     cp "$here/run/cert.pem" /usr/local/share/ca-certificates/downloads-example.crt
