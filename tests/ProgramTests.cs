@@ -28,7 +28,8 @@ public sealed class ProgramTests : IDisposable {
     }
 
     private static string WaitForText(string file) {
-        for (int i = 0; i < 200 && !File.Exists(file); i++) Thread.Sleep(50);
+        // The started program may have made the file without having written its line yet.
+        for (int i = 0; i < 200 && !(File.Exists(file) && new FileInfo(file).Length > 0); i++) Thread.Sleep(50);
         return File.ReadAllText(file);
     }
 
