@@ -8,7 +8,8 @@ using Xunit;
 public sealed class ProgramTests : IDisposable {
     private readonly string directory = Path.Combine(Path.GetTempPath(), "program-" + Guid.NewGuid().ToString("N"));
     private static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
-    private readonly LoopbackServer server = new LoopbackServer(File.ReadAllBytes(Path.Combine(Here, "TaldariaInstallerStandIn.exe")));
+    private static readonly string Installer = Path.Combine(Here, "TaldariaInstallerStandIn.exe");
+    private readonly LoopbackServer server = new LoopbackServer(File.ReadAllBytes(Installer));
 
     public ProgramTests() { Directory.CreateDirectory(directory); }
 
@@ -77,7 +78,7 @@ public sealed class ProgramTests : IDisposable {
     [Fact]
     public void InstallRefusesOtherFilesAndReportsTheInstallersError() {
         string file = Path.Combine(directory, "setup.exe");
-        File.Copy(Path.Combine(Here, "TaldariaInstallerStandIn.exe"), file);
+        File.Copy(Installer, file);
         var target = server.Target();
         var longer = new DownloadTarget(target.Url.AbsoluteUri, "setup.exe", target.Length + 1, target.Sha256, true);
         var other = new DownloadTarget(target.Url.AbsoluteUri, "setup.exe", target.Length, new string('0', 64), true);
@@ -95,7 +96,7 @@ public sealed class ProgramTests : IDisposable {
     [Fact]
     public void LaunchInstallerChecksTheFileAndStartsIt() {
         string file = Path.Combine(directory, "setup.exe"), renamed = Path.Combine(directory, "setup.bin");
-        File.Copy(Path.Combine(Here, "TaldariaInstallerStandIn.exe"), file);
+        File.Copy(Installer, file);
         File.Copy(file, renamed);
         var target = server.Target();
         Assert.Throws<IOException>(() => Program.LaunchInstaller(renamed, target));
