@@ -163,14 +163,13 @@ internal static class Program {
         installer.EnvironmentVariables.Remove("PSModulePath");
         using (var process = Process.Start(installer)) {
             // Both pipes are drained asynchronously before WaitForExit, so a child that fills one
-            // pipe cannot block forever; errors reads standard output and normal reads standard
-            // error.
-            Task<string> errors = process.StandardOutput.ReadToEndAsync(), normal = process.StandardError.ReadToEndAsync();
-            process.WaitForExit(); Task.WaitAll(errors, normal);
+            // pipe cannot block forever.
+            Task<string> output = process.StandardOutput.ReadToEndAsync(), errors = process.StandardError.ReadToEndAsync();
+            process.WaitForExit(); Task.WaitAll(output, errors);
             // A nonzero exit fails with the standard-error text, and any non-blank standard-error
             // output also fails, even when the exit code is 0.
-            if (process.ExitCode != 0) throw new IOException("安装未完成：" + normal.Result);
-            if (!string.IsNullOrWhiteSpace(normal.Result)) throw new IOException(normal.Result);
+            if (process.ExitCode != 0) throw new IOException("安装未完成：" + errors.Result);
+            if (!string.IsNullOrWhiteSpace(errors.Result)) throw new IOException(errors.Result);
         }
         if (launch) {
             var browser = new ProcessStartInfo(Path.Combine(directory, "小胡同学浏览器.exe")) { UseShellExecute = false, WorkingDirectory = directory };
