@@ -212,15 +212,15 @@ internal static class Program {
         if (args.Length == 0) { Application.EnableVisualStyles(); Application.Run(new DownloadWindow()); return 0; }
         try { Console.OutputEncoding = new UTF8Encoding(false); } catch (IOException) { }
         try {
-            string directory = null, installDirectory = null; bool openFile = false, launch = true;
+            string directory = null, installDirectory = null; bool keepOnly = false, launch = true;
             for (int i = 0; i < args.Length; i++) {
                 // Options that need a value only match when one follows; otherwise the token falls
                 // through to the usage error.
                 if (args[i] == "--install-dir" && i + 1 < args.Length) installDirectory = args[++i];
                 else if (args[i] == "--no-launch") launch = false;
-                else if ((args[i] == "--directory" || args[i] == "--output") && i + 1 < args.Length) { if (args[i] == "--output") openFile = true; directory = args[++i]; }
-                else if (args[i] == "--no-open") openFile = true;
-                else if (args.Length == 1 && !args[i].StartsWith("-", StringComparison.Ordinal)) { directory = args[i]; openFile = true; }
+                else if ((args[i] == "--directory" || args[i] == "--output") && i + 1 < args.Length) { if (args[i] == "--output") keepOnly = true; directory = args[++i]; }
+                else if (args[i] == "--no-open") keepOnly = true;
+                else if (args.Length == 1 && !args[i].StartsWith("-", StringComparison.Ordinal)) { directory = args[i]; keepOnly = true; }
                 else throw new ArgumentException("用法：下载器 [--directory 保存目录] [--no-open]；--output 保存目录仅下载。");
             }
             // With --install-dir and no save folder, parts go beside the install folder, as in the
@@ -235,9 +235,9 @@ internal static class Program {
             Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) { e.Cancel = true; download.Cancel(); };
             string result = download.Run(); Console.WriteLine("已下载并通过 SHA-256 校验：" + result);
             // --install-dir installs silently; otherwise the installer is started only when
-            // openFile is false, else the verified file is just kept.
+            // keepOnly is false, else the verified file is just kept.
             if (installDirectory != null) Install(result, target, installDirectory, launch);
-            else if (!openFile) LaunchInstaller(result, target);
+            else if (!keepOnly) LaunchInstaller(result, target);
             return 0;
         } catch (OperationCanceledException) { Console.Error.WriteLine("下载已暂停，重新运行可继续。"); return 130; }
         catch (Exception ex) { Console.Error.WriteLine("下载未完成：" + ex.Message); return 1; }
