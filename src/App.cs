@@ -35,7 +35,7 @@ internal sealed class DownloadTarget {
         if (!(allowTestLoopback && Url.IsLoopback) && (Url.Scheme != Uri.UriSchemeHttps || Url.Host != "downloads.example")) throw new ArgumentException("下载地址必须使用示例官网 HTTPS。");
         // Path.GetFileName(name) != name rejects any name containing a directory part, which keeps
         // the saved file inside the chosen directory.
-        if (Url.UserInfo.Length != 0 || Path.GetFileName(name) != name || length <= 0 || sha256.Length != 64 || System.Linq.Enumerable.Any(sha256, c => !Uri.IsHexDigit(c))) throw new ArgumentException("安装包信息无效。");
+        if (Url.UserInfo.Length != 0 || Path.GetFileName(name) != name || length <= 0 || sha256.Length != 64 || sha256.Any(c => !Uri.IsHexDigit(c))) throw new ArgumentException("安装包信息无效。");
         Name = name;
         Length = length;
         Sha256 = sha256.ToLowerInvariant();
@@ -179,7 +179,7 @@ internal sealed class FastDownload {
                     Validate(response, 0, 0, null);
                     string etag = response.Headers[HttpResponseHeader.ETag];
                     if (string.IsNullOrEmpty(etag) || etag.Length < 2 || etag.Length > 256 || etag[0] != '"' || etag[etag.Length - 1] != '"'
-                        || System.Linq.Enumerable.Any(etag, char.IsControl)) throw new DownloadChangedException("官网未提供安全续传标识，请使用官网浏览器下载。");
+                        || etag.Any(char.IsControl)) throw new DownloadChangedException("官网未提供安全续传标识，请使用官网浏览器下载。");
                     using (Stream stream = response.GetResponseStream()) {
                         if (stream.ReadByte() < 0 || stream.ReadByte() >= 0) throw new IOException("无法读取官网检测响应。");
                     }
