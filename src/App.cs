@@ -229,21 +229,21 @@ internal sealed class FastDownload {
                 using (HttpWebResponse response = Response(request)) {
                     Validate(response, start + offset, end, etag);
                     using (Stream source = response.GetResponseStream())
-                    using (var target = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read, BufferSize)) {
+                    using (var output = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read, BufferSize)) {
                         while (offset < expected) {
                             CheckCancellation();
                             int read = source.Read(buffer, 0, (int)Math.Min(buffer.Length, expected - offset));
                             // A body ending early is an IOException, so it is retried rather than
                             // treated as a changed file.
                             if (read == 0) throw new IOException("连接中断，已保留下载进度。");
-                            target.Write(buffer, 0, read);
+                            output.Write(buffer, 0, read);
                             offset += read;
                             Interlocked.Exchange(ref received[index], offset);
                         }
                         // One byte beyond the range means the server is not honouring the
                         // requested range.
                         if (source.ReadByte() >= 0) throw new DownloadChangedException("服务器返回了额外的数据。");
-                        target.Flush();
+                        output.Flush();
                     }
                 }
                 return;
