@@ -172,9 +172,8 @@ internal sealed class FastDownload {
     /// </summary>
     private string GetValidator() {
         for (int attempt = 0; ; ++attempt) {
-            HttpWebRequest request = null;
             try {
-                request = Request(-1, 0, 0, null);
+                HttpWebRequest request = Request(-1, 0, 0, null);
                 using (HttpWebResponse response = Response(request)) {
                     Validate(response, 0, 0, null);
                     string etag = response.Headers[HttpResponseHeader.ETag];
